@@ -1,0 +1,14 @@
+using System;
+
+namespace Wellatia
+{
+    public class CharacterEventArgs : EventArgs
+    {
+        public char Character;
+
+        public CharacterEventArgs(char character)
+        {
+            Character = character;
+        }
+    }
+}
