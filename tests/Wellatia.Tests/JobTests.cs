@@ -1,5 +1,4 @@
 using System.Linq;
-using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Wellatia.Screens;
 using Xunit;
@@ -42,10 +41,7 @@ namespace Wellatia.Tests
             game.Run(4);
             Assert.Equal(0, simulation.HasCoin[anna]);
 
-            var customer = new Customer { CoinType = 0, ToleranceDuration = 100, BirthTime = 10 };
-            simulation.Positions[customer] = new Vector2(300, Simulation.CustomerY + 52);
-            simulation.Customers.Add(customer);
-            simulation.Anchors.Add(customer);
+            var customer = TestGame.AddCustomer(simulation, 0, 300);
             var before = simulation.TeamScore[1];
             SteerTo(game, simulation, anna, customer);
             game.Run(4);

@@ -48,8 +48,8 @@ namespace Wellatia.Tests
             simulation.Positions[Simulation.Players[1]] = new Vector2(800, 300);
             simulation.Positions[Simulation.Players[2]] = new Vector2(650, 150);
             simulation.Positions[Simulation.Players[3]] = new Vector2(400, 200);
-            var wanted = AddCustomer(simulation, 0, 700);
-            var other = AddCustomer(simulation, 1, 450);
+            var wanted = TestGame.AddCustomer(simulation, 0, 700);
+            var other = TestGame.AddCustomer(simulation, 1, 450);
 
             var start = simulation.PlayerFocus[player];
             Func<GameObject, double> clockwise = anchor =>
@@ -179,15 +179,6 @@ namespace Wellatia.Tests
             simulation.Positions[player] = simulation.Positions[counter] + new Vector2(0, 1);
             simulation.PlayerVelocities[player] = Vector2.Zero;
             simulation.PlayerFocus[player] = counter;
-        }
-
-        private static Customer AddCustomer(Simulation simulation, int coinType, float x)
-        {
-            var customer = new Customer { CoinType = coinType, ToleranceDuration = 100 };
-            simulation.Positions[customer] = new Vector2(x, Simulation.CustomerY + 52);
-            simulation.Customers.Add(customer);
-            simulation.Anchors.Add(customer);
-            return customer;
         }
 
         private static double Angle(Simulation simulation, Player player, GameObject anchor)

@@ -96,6 +96,15 @@ namespace Wellatia.Tests
             Type(string.Join("\t", names) + "\t");
         }
 
+        public static Customer AddCustomer(Simulation simulation, int coinType, float x)
+        {
+            var customer = new Customer { CoinType = coinType, ToleranceDuration = 100 };
+            simulation.Positions[customer] = new Vector2(x, Simulation.CustomerY + 52);
+            simulation.Customers.Add(customer);
+            simulation.Anchors.Add(customer);
+            return customer;
+        }
+
         private void Raise(string method, object args)
         {
             typeof(GameWindow).GetMethod(method, hidden).Invoke(Window, new[] { args });
