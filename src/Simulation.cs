@@ -766,9 +766,10 @@ namespace Wellatia {
                 foreach (var player in Players) {
                     var playerPosition = Positions[player];
                     if (PlayerBaseDuration[player] > 0) {
-                        // The progress ring is for delivery when holding food and for fetching
-                        // otherwise, matching the two timers in Update.
-                        DrawArc(spriteBatch, playerPosition, Color.White, PlayerBaseDuration[player] / (HasCoin[player] != -1 ? SecondsToDropCoin : SecondsToFetchCoin), PlayerRadius + 8, 4);
+                        // The progress ring is for fetching at a counter of other food and for
+                        // delivery otherwise, matching the two timers in Update.
+                        var fetching = Sources.Any(s => (Positions[s] - playerPosition).Length() - PlayerRadius <= BaseRange && s.CoinType != HasCoin[player]);
+                        DrawArc(spriteBatch, playerPosition, Color.White, PlayerBaseDuration[player] / (fetching ? SecondsToFetchCoin : SecondsToDropCoin), PlayerRadius + 8, 4);
                     }
                     if (PlayerCollisionDuration[player] > 0) {
                         DrawArc(spriteBatch, playerPosition, TeamColors[0], PlayerCollisionDuration[player] / SecondsToLoseCoin, PlayerRadius + 8, 4);

@@ -45,7 +45,8 @@ namespace Wellatia.Screens
             EventInput.KeyDown -= EventInput_KeyDown;
             // Clearing the instance lets the next Update after a later Reset create and start a
             // fresh loop.
-            musicInstance.Stop();
+            musicInstance?.Stop();
+            musicInstance?.Dispose();
             musicInstance = null;
             FireScreenFinishedEvent();
         }

@@ -60,6 +60,8 @@ namespace Wellatia.Tests
             game.Run(Simulation.MaxGameDuration + 12, 0.1);
             var winScreen = Assert.IsType<WinScreen>(game.CurrentScreen);
             Assert.Equal(1, winScreen.WinningTeam);
+            // A second Reset without a key press subscribes twice; one key still ends the screen.
+            winScreen.Reset();
             game.Press(Keys.Space, ' ');
             Assert.IsType<NameInputScreen>(game.CurrentScreen);
             Assert.All(Simulation.Players, p => Assert.Equal("", p.Name));
