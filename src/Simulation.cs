@@ -117,7 +117,6 @@ namespace Wellatia {
         public Simulation(bool fullGame, Rectangle bounds) {
             this.fullGame = fullGame;
             this.bounds = bounds;
-            var random = new Random((int)DateTime.Now.TimeOfDay.TotalMilliseconds);
             for (int i = 0; i < SourceBaseCount; ++i) {
                 Positions[Sources[i]] = new Vector2(bounds.Left + SourceX[i], bounds.Top + SourceY);
             }
@@ -209,7 +208,7 @@ namespace Wellatia {
             animationTime += (float)gameTime.ElapsedGameTime.TotalSeconds;
 
             if (animationTime > nextCustomerSpawnTime) {
-                var r = new Random((int)DateTime.Now.TimeOfDay.TotalMilliseconds); ;
+                var r = new Random((int)DateTime.Now.TimeOfDay.TotalMilliseconds);
                 var customerPositions = Customers.Select(customer => Positions[customer].X).ToList();
                 customerPositions.Add(bounds.Left + CustomerRadius);
                 customerPositions.Add(bounds.Width + bounds.Left - CustomerRadius);
@@ -538,14 +537,13 @@ namespace Wellatia {
                 // at once.
                 if (PlayerCollisionDuration[player] > SecondsToLoseCoin) {
                     PlayerCollisionDuration[player] = 0;
-                    var coinLostPlayer = player;
                     // The texture and source are captured before the coin is cleared, because the
                     // effect draws after HasCoin becomes -1.
-                    var coinTexture = coinTextures[HasCoin[coinLostPlayer]];
-                    var coinSource = coinLostPlayer.Source;
+                    var coinTexture = coinTextures[HasCoin[player]];
+                    var coinSource = player.Source;
                     HasCoin[player]=-1;
                     var effect = EffectManager.Add<Effects.SourceTargetEffect>(TimeSpan.FromSeconds(0.5));
-                    effect.SourcePositionGetter = () => { return Positions[coinLostPlayer]; };
+                    effect.SourcePositionGetter = () => { return Positions[player]; };
                     effect.TargetPositionGetter = () => { return Positions[coinSource]; };
                     effect.DrawCall = (spriteBatch, pos) =>
                         spriteBatch.Draw(
