@@ -73,7 +73,7 @@ namespace Wellatia {
         const float introDuration = 9.379f;
         const float outroDuration = 1.5f;
         const float accelRate = 1000;
-        const float breakRate = 500;
+        const float brakeRate = 500;
         const float maxSpeed = 300;
 
         KeyboardState previousState;
@@ -281,7 +281,7 @@ namespace Wellatia {
                     // Braking removes 500 units/s² along the current motion, clamped so it can
                     // stop the player but never reverse them. Then 1000 units/s² of acceleration
                     // is added toward the focus, and speed is capped at 300.
-                    var subtract = playerDirection * (float) gameTime.ElapsedGameTime.TotalSeconds * breakRate;
+                    var subtract = playerDirection * (float) gameTime.ElapsedGameTime.TotalSeconds * brakeRate;
                     if (playerVelocity.Length() < subtract.Length())
                         playerVelocity = new Vector2();
                     else
@@ -435,7 +435,7 @@ namespace Wellatia {
                                 collision = true;
                                 CheckForCoinLoss(gameTime, player);
                                 CheckForCoinLoss(gameTime, other as Player);
-                                float overlay = PlayerRadius + otherRadius - length;
+                                float overlap = PlayerRadius + otherRadius - length;
                                 var otherMass = other is Player ? PlayerMass : BaseMass;
                                 var otherDirection = other is Player ? PlayerVelocities[other] : new Vector2();
                                 // This is the contact point on the line between the centres,
@@ -471,9 +471,9 @@ namespace Wellatia {
                                     // Each player is pushed half the overlap apart along the
                                     // contact line, then advanced by its new velocity for this
                                     // frame.
-                                    Positions[player] = Positions[player] + (-overlay / 2 * v1n2 + v1 * (float)gameTime.ElapsedGameTime.TotalSeconds);
+                                    Positions[player] = Positions[player] + (-overlap / 2 * v1n2 + v1 * (float)gameTime.ElapsedGameTime.TotalSeconds);
                                     PlayerVelocities[other] = v2;
-                                    Positions[other] = Positions[other] + (v1n2 * (overlay / 2) + v2 * (float)gameTime.ElapsedGameTime.TotalSeconds);
+                                    Positions[other] = Positions[other] + (v1n2 * (overlap / 2) + v2 * (float)gameTime.ElapsedGameTime.TotalSeconds);
                                 }
                             }
                         }
@@ -710,13 +710,13 @@ namespace Wellatia {
             if (fullGame) {
                 for (int i = 0; i < SourceBaseCount; ++i) {
                     // Price labels are placed above each counter, anchored by their bottom-centre.
-                    Vector2 positionX = new Vector2(SourceX[i] + 3, SourceY + bounds.Top / 2f);
+                    Vector2 labelPosition = new Vector2(SourceX[i] + 3, SourceY + bounds.Top / 2f);
                     string text = Prices[i] + "$";
                     Vector2 origin = bigFont.MeasureString(text);
                     origin.X = origin.X/2;
-                    spriteBatch.DrawString(bigFont, text, positionX + Vector2.One, Color.Black,
+                    spriteBatch.DrawString(bigFont, text, labelPosition + Vector2.One, Color.Black,
                         0f, origin, 1f, SpriteEffects.None, .5f);
-                    spriteBatch.DrawString(bigFont, text, positionX, Color.White,
+                    spriteBatch.DrawString(bigFont, text, labelPosition, Color.White,
                         0f, origin, 1f, SpriteEffects.None, .5f);
                 }
 

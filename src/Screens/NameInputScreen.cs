@@ -213,7 +213,7 @@ namespace Wellatia.Screens
             var fadeInFactor = smoothstep(0.3f, 0.3f + 0.036f, animationTime);
             // Scale grows from 0.5 to 1.1 during the fade-in, then eases from 1.0 to 0.8 by 0.68
             // s, so it jumps at 0.336 s.
-            var animationTimeScale = animationTime < (0.3f + 0.036f) ? 0.5f + 0.5f * smoothstep(0.3f, 0.3f + 0.036f, animationTime) * 1.2f : (1.2f - 0.2f * smoothstep(0.3f + 0.036f, 0.68f, animationTime));
+            var backgroundScale = animationTime < (0.3f + 0.036f) ? 0.5f + 0.5f * smoothstep(0.3f, 0.3f + 0.036f, animationTime) * 1.2f : (1.2f - 0.2f * smoothstep(0.3f + 0.036f, 0.68f, animationTime));
 
             // draw background
             spriteBatch.Draw(backgroundTexture,
@@ -222,7 +222,7 @@ namespace Wellatia.Screens
                 new Color(fadeInFactor, fadeInFactor, fadeInFactor, fadeInFactor),
                 0,
                 new Vector2(backgroundTexture.Bounds.Width / 2, backgroundTexture.Bounds.Height / 2),
-                animationTimeScale,
+                backgroundScale,
                 SpriteEffects.None,
                 0);
 

@@ -72,10 +72,10 @@ namespace Wellatia.Screens
             // Everything fades out between 3.3 s and 3.7 s.
             var fadeOutFactor = 1f - smoothstep(3.3f, 3.7f, animationTime);
             // Lens flare sweeps from x 0 to the logo's width between 1.8 s and 2.6 s.
-            var scissorPos = step(1.8f, 0.8f + 1.8f, animationTime) * zentaRioTexture.Bounds.Width;
+            var lensFlareX = step(1.8f, 0.8f + 1.8f, animationTime) * zentaRioTexture.Bounds.Width;
             // Background scale rises from 0.8 to 1.04 by 0.886 s, then jumps to 1.2 and eases back
             // to 1.0 by 1.5 s.
-            var whiteOutFactor = animationTime < 0.8f + 0.086f ? 0.8f + 0.2f * smoothstep(0.8f, 0.8f + 0.086f, animationTime) * 1.2f : (1.2f - 0.2f * smoothstep(0.8f + 0.086f, 0.8f + 0.7f, animationTime));
+            var backgroundScale = animationTime < 0.8f + 0.086f ? 0.8f + 0.2f * smoothstep(0.8f, 0.8f + 0.086f, animationTime) * 1.2f : (1.2f - 0.2f * smoothstep(0.8f + 0.086f, 0.8f + 0.7f, animationTime));
             var fadeInFactor = fadeOutFactor * smoothstep(0.8f, 0.8f + 0.086f, animationTime);
             // Logo grows from 0 to 1.2 between 1.4 s and 1.52 s, then settles to 1.0 by 1.8 s.
             var scaleForZentaRio = animationTime < 0.8f + 0.04f + 0.68f ? smoothstep(1.4f, 0.8f + 0.04f + 0.68f, animationTime) * 1.2f : 1.2f - 0.2f * smoothstep(0.8f + 0.04f + 0.68f, 1.8f, animationTime);
@@ -91,7 +91,7 @@ namespace Wellatia.Screens
                 new Color(fadeInFactor, fadeInFactor, fadeInFactor, fadeInFactor),
                 0,
                 new Vector2(zentaRioBackgroundTexture.Bounds.Width / 2, zentaRioBackgroundTexture.Bounds.Height / 2),
-                whiteOutFactor,
+                backgroundScale,
                 SpriteEffects.None,
                 0);
             spriteBatch.Draw(zentaRioTexture,
@@ -104,7 +104,7 @@ namespace Wellatia.Screens
                 SpriteEffects.None,
                 0);
             spriteBatch.Draw(lensFlareTexture,
-                new Rectangle((int)scissorPos, (int)(Game.Height/2f - lensFlareTexture.Bounds.Height /2f)+80, lensFlareTexture.Bounds.Width, lensFlareTexture.Bounds.Height),
+                new Rectangle((int)lensFlareX, (int)(Game.Height/2f - lensFlareTexture.Bounds.Height /2f)+80, lensFlareTexture.Bounds.Width, lensFlareTexture.Bounds.Height),
                 new Color(lensFlareFactor, lensFlareFactor, lensFlareFactor, lensFlareFactor));
             spriteBatch.End();
         }
