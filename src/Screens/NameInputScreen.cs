@@ -252,7 +252,7 @@ namespace Wellatia.Screens
                         new Vector2(currentNameInput.X + 10, currentNameInput.Y + 58),
                         Color.Black,
                         0,
-                        new Vector2(0f, 0f),
+                        Vector2.Zero,
                         1f,
                         SpriteEffects.None,
                         0.5f);
@@ -267,7 +267,7 @@ namespace Wellatia.Screens
                         new Vector2(p1NameInput.X+10, p1NameInput.Y) + Vector2.One,
                         Color.Black,
                         0,
-                        new Vector2(0f, 0f),
+                        Vector2.Zero,
                         1f,
                         SpriteEffects.None,
                         0.5f);
@@ -276,7 +276,7 @@ namespace Wellatia.Screens
                         new Vector2(p1NameInput.X + 10, p1NameInput.Y),
                         Color.White,
                         0,
-                        new Vector2(0f, 0f),
+                        Vector2.Zero,
                         1f,
                         SpriteEffects.None,
                         0.5f);
@@ -289,7 +289,7 @@ namespace Wellatia.Screens
                         new Vector2(p2NameInput.X + 10, p2NameInput.Y) + Vector2.One,
                         Color.Black,
                         0,
-                        new Vector2(0f, 0f),
+                        Vector2.Zero,
                         1f,
                         SpriteEffects.None,
                         0.5f);
@@ -298,7 +298,7 @@ namespace Wellatia.Screens
                         new Vector2(p2NameInput.X + 10, p2NameInput.Y),
                         Color.White,
                         0,
-                        new Vector2(0f, 0f),
+                        Vector2.Zero,
                         1f,
                         SpriteEffects.None,
                         0.5f);
@@ -312,7 +312,7 @@ namespace Wellatia.Screens
                         new Vector2(p3NameInput.X + 10, p3NameInput.Y) + Vector2.One,
                         Color.Black,
                         0,
-                        new Vector2(0f, 0f),
+                        Vector2.Zero,
                         1f,
                         SpriteEffects.None,
                         0.5f);
@@ -321,7 +321,7 @@ namespace Wellatia.Screens
                         new Vector2(p3NameInput.X + 10, p3NameInput.Y),
                         Color.White,
                         0,
-                        new Vector2(0f, 0f),
+                        Vector2.Zero,
                         1f,
                         SpriteEffects.None,
                         0.5f);
@@ -334,7 +334,7 @@ namespace Wellatia.Screens
                         new Vector2(p4NameInput.X + 10, p4NameInput.Y) + Vector2.One,
                         Color.Black,
                         0,
-                        new Vector2(0f, 0f),
+                        Vector2.Zero,
                         1f,
                         SpriteEffects.None,
                         0.5f);
@@ -343,7 +343,7 @@ namespace Wellatia.Screens
                         new Vector2(p4NameInput.X + 10, p4NameInput.Y),
                         Color.White,
                         0,
-                        new Vector2(0f, 0f),
+                        Vector2.Zero,
                         1f,
                         SpriteEffects.None,
                         0.5f);
